@@ -112,8 +112,7 @@ public sealed class InstallerTests
     [Fact]
     public async Task IncompleteManifestMeansNothingToInstall()
     {
-        var http = new HttpClient(new Served(new() { ["/manifest.json"] = """{"version":"1.2.3","url":"http://rocat.test/rocat.zip"}"""u8.ToArray() }));
-        Environment.SetEnvironmentVariable("ROCAT_MANIFEST_URL", "http://rocat.test/manifest.json");
+        var http = Host("""{"version":"1.2.3","url":"http://rocat.test/rocat.zip"}"""u8.ToArray(), null);
         Assert.False((await DownloadsInfo.FetchAsync(http, TestContext.Current.CancellationToken)).Available);
         Assert.Equal(1, await Program.RunAsync([], http, TestContext.Current.CancellationToken));
     }
@@ -170,11 +169,14 @@ public sealed class InstallerTests
     private static byte[] Manifest(byte[] package, string sha256) =>
         System.Text.Encoding.UTF8.GetBytes($$"""{"version":"1.2.3","url":"http://rocat.test/rocat.zip","sha256":"{{sha256}}"}""");
 
-    private static Task<int> RunAsync(string[] args, byte[] manifest, byte[] package)
+    private static Task<int> RunAsync(string[] args, byte[] manifest, byte[] package) =>
+        Program.RunAsync(args, Host(manifest, package), TestContext.Current.CancellationToken);
+
+    /// <summary>Points the installer at a download host that serves the manifest and the package.</summary>
+    private static HttpClient Host(byte[] manifest, byte[] package)
     {
         Environment.SetEnvironmentVariable("ROCAT_MANIFEST_URL", "http://rocat.test/manifest.json");
-        var http = new HttpClient(new Served(new() { ["/manifest.json"] = manifest, ["/rocat.zip"] = package }));
-        return Program.RunAsync(args, http, TestContext.Current.CancellationToken);
+        return new HttpClient(new Served(new() { ["/manifest.json"] = manifest, ["/rocat.zip"] = package }));
     }
 
     private static void PlaceDaemon()
