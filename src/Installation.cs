@@ -77,7 +77,10 @@ internal static class Installation
                         // A process whose module path cannot be read lands in the catch. It is
                         // never added, so it cannot keep the loop running.
                         if (file is null || !file.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        {
+                            p.Dispose();
                             continue;
+                        }
                         running.Add((name, p));
                     }
                     catch (Exception ex)
@@ -86,6 +89,7 @@ internal static class Installation
                         // user or a higher integrity level; never the case for
                         // an app this launcher started.
                         Logger.Log($"StopRunningApp: {name} pid={p.Id}: {ex.Message}");
+                        p.Dispose();
                     }
                 }
 
@@ -109,6 +113,8 @@ internal static class Installation
                     Logger.Log($"StopRunningApp: {v.Name} pid={v.Proc.Id}: {ex.Message}");
                 }
             });
+            foreach (var v in running)
+                v.Proc.Dispose();
 
             if (left == 0 || DateTime.UtcNow > deadline)
                 break;
