@@ -28,8 +28,7 @@ internal static class BrowserRegistration
     private const string AppName = "RoCat";
     /// <summary>
     /// These ProgId names link the Classes keys, the Capabilities maps and the OpenWithProgids
-    /// values; Unregister spells the HTML and PDF ones as literals, so renaming a constant must be
-    /// mirrored there.
+    /// values.
     /// </summary>
     private const string HtmlProgId = "RoCatHTM";
     private const string PdfProgId = "RoCatPDF";
@@ -37,8 +36,7 @@ internal static class BrowserRegistration
     private const string TorrentProgId = "RoCatTorrent";
     private const string MagnetProgId = "RoCatMagnet";
     /// <summary>
-    /// Register repeats this path plus \Capabilities as a literal for RegisteredApplications, so
-    /// both must change together.
+    /// Register points RegisteredApplications at this path plus \Capabilities.
     /// </summary>
     private const string ClientKey = @"Software\Clients\StartMenuInternet\RoCat";
     private const string Description = "RoCat, the Tunnel Cat browser";
@@ -127,7 +125,7 @@ internal static class BrowserRegistration
         }
 
         // RoCatMagnet — the ProgId for magnet: URLs.
-        using (var magnetProg = Registry.CurrentUser.CreateSubKey(@"Software\Classes\RoCatMagnet"))
+        using (var magnetProg = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + MagnetProgId))
         {
             // Written by hand instead of through WriteOpenCommand because a URL scheme handler
             // needs the empty "URL Protocol" value; the subkeys below repeat the helper's layout,
@@ -211,9 +209,8 @@ internal static class BrowserRegistration
         // RegisteredApplications → points at the Capabilities key above.
         using (var reg = Registry.CurrentUser.CreateSubKey(@"Software\RegisteredApplications"))
         {
-            // The data is the Capabilities key path relative to the current-user hive and must
-            // match ClientKey.
-            reg.SetValue(AppName, @"Software\Clients\StartMenuInternet\RoCat\Capabilities");
+            // The data is the Capabilities key path relative to the current-user hive.
+            reg.SetValue(AppName, ClientKey + @"\Capabilities");
         }
 
         // OpenWithProgids — suggestions in the "Open with…" dialogs.
@@ -236,7 +233,7 @@ internal static class BrowserRegistration
             owp.SetValue(VideoProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
         }
 
-        using (var owp = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.torrent\OpenWithProgids"))
+        using (var owp = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + TorrentExtension + @"\OpenWithProgids"))
         {
             owp.SetValue(TorrentProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
         }
@@ -277,8 +274,8 @@ internal static class BrowserRegistration
         {
             // With throwOnMissingSubKey false, repeating the uninstall, or running it after a
             // partial install, passes over keys already gone.
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\RoCatHTM", throwOnMissingSubKey: false);
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\RoCatPDF", throwOnMissingSubKey: false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + HtmlProgId, throwOnMissingSubKey: false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + PdfProgId, throwOnMissingSubKey: false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + VideoProgId, throwOnMissingSubKey: false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + TorrentProgId, throwOnMissingSubKey: false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + MagnetProgId, throwOnMissingSubKey: false);
