@@ -169,9 +169,9 @@ internal static class BrowserRegistration
                 caps.SetValue("ApplicationIcon", icon);
                 caps.SetValue("ApplicationDescription", Description);
 
-                using (var mic = caps.CreateSubKey("Startmenu"))
+                using (var startMenu = caps.CreateSubKey("Startmenu"))
                 {
-                    mic.SetValue("StartMenuInternet", AppName);
+                    startMenu.SetValue("StartMenuInternet", AppName);
                 }
 
                 // Each ProgId named here was written above; an association naming a ProgId without
