@@ -93,9 +93,6 @@ internal static class Installation
                     }
                 }
 
-            // The count is taken before killing, so the loop ends only after a scan that found
-            // nothing to stop.
-            var left = running.Count;
             // Kills run in parallel, so up to 8 seconds of waiting per process overlap instead of
             // adding up.
             Parallel.ForEach(running, v =>
@@ -116,7 +113,8 @@ internal static class Installation
             foreach (var v in running)
                 v.Proc.Dispose();
 
-            if (left == 0 || DateTime.UtcNow > deadline)
+            // The loop ends only after a scan that found nothing to stop.
+            if (running.Count == 0 || DateTime.UtcNow > deadline)
                 break;
             // A just-killed process can take a moment to release its file handles.
             Thread.Sleep(500);
