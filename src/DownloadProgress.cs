@@ -1,8 +1,5 @@
 namespace RocatInstaller;
 
-using System.Net.Http;
-using System.Security.Cryptography;
-
 /// <summary>A download progress report — bytes (total may be 0 when the server sends no Content-Length)
 /// and the speed.</summary>
 public sealed record DownloadProgress(long BytesDownloaded, long TotalBytes, double BytesPerSecond)
